@@ -13,7 +13,7 @@ namespace MyoServer
         {
             // get logging directoy from current directory
             string directory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            directory += "\\Logs\\";
+            directory = Path.Combine(directory, "Logs");
 
             // ensure directory exists
             try
@@ -36,7 +36,7 @@ namespace MyoServer
                               ".csv";
 
             // create logger
-            _logger = new Logger(directory + fileName, true);
+            _logger = new Logger(Path.Combine(directory, fileName), true);
 
             // add header
             _logger.LogData(header);
