@@ -45,7 +45,15 @@ namespace MyoServer.Tests
             _process = Process.Start(start);
             _process.OutputDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };
             _process.BeginOutputReadLine();
-            WaitFor("Waiting for clients to connect...");
+            try
+            {
+                WaitFor("Waiting for clients to connect...");
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         public bool HasExited(int milliseconds) => _process.WaitForExit(milliseconds);
