@@ -84,16 +84,16 @@ public:
     {
         auto end = std::chrono::steady_clock::now() + std::chrono::milliseconds(milliseconds);
         while (std::chrono::steady_clock::now() < end) {
-            if (!std::filesystem::exists(_path)) {
-                throw std::runtime_error("Myo Connect has closed");
-            }
             std::string line;
             if (std::getline(_file, line) && !_file.eof()) {
                 dispatch(_pending + line);
                 _pending.clear();
                 continue;
             }
-            // at the end of the file: keep a part line until the rest is appended
+            // at the end of the file: gone means Myo Connect has closed; else keep a part line until the rest is appended
+            if (!std::filesystem::exists(_path)) {
+                throw std::runtime_error("Myo Connect has closed");
+            }
             _pending += line;
             _file.clear();
             std::this_thread::sleep_for(std::chrono::milliseconds(10));
