@@ -288,7 +288,7 @@ namespace MyoServer
             {
                 // Myo connected
                 case (int)StatusCodes.MYO_CONNECTED:
-                    Server.GlobalLogger.LogTime(String.Format("Connected to the myo device"));
+                    Server.GlobalLogger.LogTime("Connected to the myo device");
                     IsLost = false;
                     _dataRxFlag = false;
                     if (_server.IsEventConnected())
@@ -311,7 +311,7 @@ namespace MyoServer
 
                 // Connection to MyoConnect
                 case (int)StatusCodes.MYO_CONNECT_CONNECTED:
-                    Server.GlobalLogger.LogTime(String.Format("Connected to the MyoConnect application"));
+                    Server.GlobalLogger.LogTime("Connected to the MyoConnect application");
                     IsMyoConnectOK = true;
                     if (_server.IsEventConnected())
                     {

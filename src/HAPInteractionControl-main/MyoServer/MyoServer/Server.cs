@@ -168,19 +168,19 @@ namespace MyoServer
             buff[7] = bytes[7];
 
             // acceleration data
-            bytes = BitConverter.GetBytes((float)data[0]);
+            bytes = BitConverter.GetBytes(data[0]);
             buff[8] = bytes[0];
             buff[9] = bytes[1];
             buff[10] = bytes[2];
             buff[11] = bytes[3];
 
-            bytes = BitConverter.GetBytes((float)data[1]);
+            bytes = BitConverter.GetBytes(data[1]);
             buff[12] = bytes[0];
             buff[13] = bytes[1];
             buff[14] = bytes[2];
             buff[15] = bytes[3];
 
-            bytes = BitConverter.GetBytes((float)data[2]);
+            bytes = BitConverter.GetBytes(data[2]);
             buff[16] = bytes[0];
             buff[17] = bytes[1];
             buff[18] = bytes[2];
@@ -208,19 +208,19 @@ namespace MyoServer
             buff[7] = bytes[7];
 
             // gryo data
-            bytes = BitConverter.GetBytes((float)data[0]);
+            bytes = BitConverter.GetBytes(data[0]);
             buff[8] = bytes[0];
             buff[9] = bytes[1];
             buff[10] = bytes[2];
             buff[11] = bytes[3];
 
-            bytes = BitConverter.GetBytes((float)data[1]);
+            bytes = BitConverter.GetBytes(data[1]);
             buff[12] = bytes[0];
             buff[13] = bytes[1];
             buff[14] = bytes[2];
             buff[15] = bytes[3];
 
-            bytes = BitConverter.GetBytes((float)data[2]);
+            bytes = BitConverter.GetBytes(data[2]);
             buff[16] = bytes[0];
             buff[17] = bytes[1];
             buff[18] = bytes[2];
@@ -247,25 +247,25 @@ namespace MyoServer
             buff[7] = bytes[7];
 
             // orientation data
-            bytes = BitConverter.GetBytes((float)data[0]);
+            bytes = BitConverter.GetBytes(data[0]);
             buff[8] = bytes[0];
             buff[9] = bytes[1];
             buff[10] = bytes[2];
             buff[11] = bytes[3];
 
-            bytes = BitConverter.GetBytes((float)data[1]);
+            bytes = BitConverter.GetBytes(data[1]);
             buff[12] = bytes[0];
             buff[13] = bytes[1];
             buff[14] = bytes[2];
             buff[15] = bytes[3];
 
-            bytes = BitConverter.GetBytes((float)data[2]);
+            bytes = BitConverter.GetBytes(data[2]);
             buff[16] = bytes[0];
             buff[17] = bytes[1];
             buff[18] = bytes[2];
             buff[19] = bytes[3];
 
-            bytes = BitConverter.GetBytes((float)data[3]);
+            bytes = BitConverter.GetBytes(data[3]);
             buff[20] = bytes[0];
             buff[21] = bytes[1];
             buff[22] = bytes[2];
