@@ -6,13 +6,13 @@ using Xunit;
 
 namespace MyoServer.Tests
 {
-    // one test a job of ../shared/JOBS.md, each through a started MyoServer
-    public class JobTests
+    // each test starts MyoServer and works it as a user would
+    public class ServerTests
     {
         private const string Emg = "emg 1 0 0 0 0 0 0 0 0";
 
         [Fact]
-        public void Job1_StartPrintsListensAndLogs()
+        public void StartPrintsListensAndLogs()
         {
             using var run = new MyoServerRun();
             Assert.Contains("MyoServer started. Press '~' to close application.", run.Output);
@@ -27,7 +27,7 @@ namespace MyoServer.Tests
         }
 
         [Fact]
-        public void Job2_MyoConnectAbsentPresentGone()
+        public void MyoConnectAbsentPresentGone()
         {
             using var run = new MyoServerRun();
             var events = run.Connect(30104);
@@ -43,7 +43,7 @@ namespace MyoServer.Tests
         }
 
         [Fact]
-        public void Job3_ArmbandLostAndBack()
+        public void ArmbandLostAndBack()
         {
             using var run = new MyoServerRun();
             run.Feed("accel 777 0 0 0");
@@ -59,7 +59,7 @@ namespace MyoServer.Tests
         [InlineData(30101, "accel 1001 1.5 -2 3", "E9030000000000000000C03F000000C000004040")]
         [InlineData(30102, "gyro 1002 0.5 0.25 -1", "EA030000000000000000003F0000803E000080BF")]
         [InlineData(30103, "orientation 1003 0.5 -0.5 0.25 1", "EB030000000000000000003F000000BF0000803E0000803F")]
-        public void Job4to7_DataStreams(int port, string sample, string packet)
+        public void DataStreams(int port, string sample, string packet)
         {
             using var run = new MyoServerRun();
             var stream = run.Connect(port);
@@ -68,7 +68,7 @@ namespace MyoServer.Tests
         }
 
         [Fact]
-        public void Job8_EventChannelSendsFirstEmgDataOncePerConnection()
+        public void EventChannelSendsFirstEmgDataOncePerConnection()
         {
             using var run = new MyoServerRun();
             var events = run.Connect(30104);
@@ -80,7 +80,7 @@ namespace MyoServer.Tests
         }
 
         [Fact]
-        public void Job9_ConsoleLinesPerChannel()
+        public void ConsoleLinesPerChannel()
         {
             using var run = new MyoServerRun();
             for (int port = 30100; port <= 30104; port++)
@@ -95,7 +95,7 @@ namespace MyoServer.Tests
         }
 
         [Fact]
-        public void Job10_CsvLogsInLogsFolder()
+        public void CsvLogsInLogsFolder()
         {
             using var run = new MyoServerRun();
             run.Feed("orientation 11 0.5 -0.5 0.25 1", "accel 12 1.5 -2 3", "gyro 13 0.5 0.25 -1", "emg 14 1 -2 3 4 5 6 7 -128");
@@ -108,7 +108,7 @@ namespace MyoServer.Tests
         }
 
         [Fact]
-        public void Job11_NewClientGetsTheSamplesThatFollow()
+        public void NewClientGetsTheSamplesThatFollow()
         {
             using var run = new MyoServerRun();
             run.Connect(30100).Dispose();
@@ -119,7 +119,7 @@ namespace MyoServer.Tests
         }
 
         [Fact]
-        public void Job12_TildeInTerminalQuits()
+        public void TildeInTerminalQuits()
         {
             using var run = new MyoServerRun(inTerminal: true);
             run.Type("~");
